@@ -83,11 +83,11 @@ namespace PlayerExport
 
         private void init(string _filename, bool _isdrag, bool _toggle)
         {
-            zipSrcDir = startDir + @"\Data\zipsource\";
-            tempdir = startDir + @"\Data\temp\";
-            sourceDir = startDir + @"\player\";
-            splashfile = @"Data\playerSplash.jpg";
-            settings = @"Data\playerSettings.dat";
+            zipSrcDir = startDir + @"/Data/zipsource/";
+            tempdir = startDir + @"/Data/temp/";
+            sourceDir = startDir + @"/player/";
+            splashfile = @"Data/playerSplash.jpg";
+            settings = @"Data/playerSettings.dat";
             isDrag = _isdrag;
             toggle = _toggle;
 
@@ -151,8 +151,8 @@ namespace PlayerExport
                 symbList.Clear();
                 symbList.Add("presenter.exe");
                 symbList.AddRange(Directory.GetFiles("Data"));
-                symbList.AddRange(Directory.GetFiles("Data\\lib"));
-                symbList.AddRange(Directory.GetFiles("Data\\unity"));
+                symbList.AddRange(Directory.GetFiles("Data/lib"));
+                symbList.AddRange(Directory.GetFiles("Data/unity"));
             }
             else
             {
@@ -286,7 +286,8 @@ namespace PlayerExport
             if (toggle)
             {
                 // The second run reuses the same Process with the zip arguments; its Exited
-                // handler is still attached, so this method runs again when that run ends.
+                // handler is removed first, so this method does not run again when that run ends.
+                p.Exited -= new EventHandler(p_Exited);
                 p.StartInfo.Arguments = tzipArgs;
                 p.Start();
                 button1.Text = "Test";
@@ -364,6 +365,7 @@ namespace PlayerExport
             this.openFileDialog1.RestoreDirectory = true;
             this.openFileDialog1.SupportMultiDottedExtensions = true;
             this.openFileDialog1.Title = "Open pep PRESENTER SceneFile";
+            this.openFileDialog1.FileOk += new System.ComponentModel.CancelEventHandler(this.openFileDialog1_FileOk);
         }
 
         #region Init
