@@ -24,6 +24,9 @@ namespace PlayerExport.Tests
 
         public Form1Tests()
         {
+            // As on Windows, a control may be changed only from the thread that made it; the
+            // archiver's Exited handlers change the form.
+            Control.CheckForIllegalCrossThreadCalls = true;
             Directory.SetCurrentDirectory(player);
             resource = "scenes/" + Guid.NewGuid().ToString("N") + "/pic.png";
             scenes = Path.GetDirectoryName(Path.Combine(player, resource));

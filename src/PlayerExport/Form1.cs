@@ -220,6 +220,7 @@ namespace PlayerExport
             File.WriteAllText(listfile, tmpRessourceList);
             p = new Process();
             p.EnableRaisingEvents = true;
+            p.SynchronizingObject = this;
 
             p.StartInfo.Arguments = t7zArg;                 
             p.StartInfo.WorkingDirectory = startDir;
@@ -239,13 +240,13 @@ namespace PlayerExport
                 p.StartInfo.UseShellExecute = false;
                 p.StartInfo.ErrorDialog = true;
                 p.Start();
-                // WaitForExit blocks the UI thread, so the Exited handlers run before the form
-                // becomes responsive again; exceptions from starting the archiver are swallowed
-                // and leave the buttons in their waiting state.
+                // WaitForExit blocks the UI thread; SynchronizingObject runs the Exited handlers on
+                // it too. An archiver that cannot be started is named in the title and leaves the
+                // buttons in their waiting state.
                 p.WaitForExit();
                 
             }
-            catch (System.Exception) { }
+            catch (System.Exception ex) { this.Text = "ERROR: " + ex.Message; }
 
         }
         /// <summary>
