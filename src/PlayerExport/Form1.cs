@@ -126,9 +126,9 @@ namespace PlayerExport
             InitializeComponent();
             ShowDialog();
         }
-        private string clearString(string p)
+        private string clearString(string name)
         {
-            return p.ToLower().Replace("ß", "sz").Replace("ü", "ue").Replace("ö", "oe").Replace("ä", "ae").Replace(" ", "_");
+            return name.ToLower().Replace("ß", "sz").Replace("ü", "ue").Replace("ö", "oe").Replace("ä", "ae").Replace(" ", "_");
         }
 
 
