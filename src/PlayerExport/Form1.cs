@@ -337,7 +337,7 @@ namespace PlayerExport
         {
             // Resets the current directory to the executable's folder, since the relative paths
             // like "Data" depend on it.
-            Directory.SetCurrentDirectory((System.IO.Path.GetDirectoryName(Application.ExecutablePath)));
+            Directory.SetCurrentDirectory(System.IO.Path.GetDirectoryName(Application.ExecutablePath));
             moreFileNames = new List<string>(openFileDialog1.FileNames);
 
         }
@@ -346,8 +346,7 @@ namespace PlayerExport
         #region utility methodes
         public static byte[] StrToByteArray(string str)
         {
-            System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
-            return encoding.GetBytes(str);
+            return Encoding.ASCII.GetBytes(str);
         }
         #endregion
         List<string> moreFileNames = new List<string>();
